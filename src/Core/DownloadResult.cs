@@ -11,3 +11,16 @@ public sealed record DownloadResult(
     string? VerifiedFilePath,
     string Message,
     string? Sha256Hex = null);
+
+/// <summary>How an update download ended; only <see cref="Success"/> carries a verified file.</summary>
+public enum DownloadOutcome
+{
+    Success,
+    AlreadyInProgress,
+    Cancelled,
+    NetworkError,
+    InvalidAppDownloadUrl,
+    TooLarge,
+    InsufficientDisk,
+    VerificationFailed,
+}

@@ -35,3 +35,12 @@ public readonly record struct SaveProgress(bool Active, SaveStage Stage, int Cur
         _ => "Compiling...",
     };
 }
+
+/// <summary>The stages of a save, in the order they run.</summary>
+public enum SaveStage
+{
+    Preparing,
+    MixingAudio,
+    EncodingVideo,
+    Finalizing,
+}

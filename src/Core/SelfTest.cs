@@ -37,8 +37,8 @@ public static class SelfTest
         failures += RunCheck("Clip enumerate/move/rename, including legacy loose files and collisions", TestClipEnumerateMoveRename);
         failures += RunCheck("Config/pins Save() survive a locked file instead of throwing", TestSaveSurvivesLockedFile);
 
-        // Cleanup must not turn a passing run into a crash. Clip files written under the real
-        // Clips root are outside this folder and stay behind.
+        // Cleanup must not turn a passing run into a crash. The Clips root lies inside the
+        // scratch Config folder, so the clip files written by the checks go with it.
         try { Directory.Delete(scratch, recursive: true); } catch { /* best effort */ }
 
         Console.WriteLine();
@@ -171,13 +171,13 @@ public static class SelfTest
 
     /// <summary>
     /// End-to-end check of the clip enumerate/move/rename core, against files written into
-    /// the real Clips root. Exercises loose legacy files in the Clips root, the
+    /// the Clips root under the scratch Config folder. Exercises loose legacy files in the Clips root, the
     /// filename-collision guards, and path-traversal folder names.
     /// </summary>
     private static void TestClipEnumerateMoveRename()
     {
-        // This is the user's real Clips root, not the scratch folder, so every file written here
-        // persists after the run.
+        // The Clips root follows FeatherclipConfig.TestOverrideFolder, so it lies inside the
+        // scratch folder and nothing written here outlives the run.
         string clipsRoot = ClipFileOrganizer.GetClipsRoot();
         Directory.CreateDirectory(clipsRoot);
 

@@ -204,3 +204,11 @@ public static class UpdateApplier
         try { if (Directory.Exists(path)) Directory.Delete(path, recursive: true); } catch { }
     }
 }
+
+/// <summary>What <see cref="UpdateApplier.ReconcileInterruptedUpdate"/> did at startup.</summary>
+public enum StartupReconcile
+{
+    None,
+    /// <summary>The updater was started to roll back an interrupted update; the app must exit.</summary>
+    RollbackLaunched,
+}

@@ -370,3 +370,11 @@ public sealed class UpdateDownloader
         try { if (File.Exists(path)) File.Delete(path); } catch { /* best effort */ }
     }
 }
+
+/// <summary>Where update downloads live: <c>%LOCALAPPDATA%\Featherclip\updates</c>, outside the
+/// install directory.</summary>
+public static class UpdatePaths
+{
+    public static string UpdatesDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Featherclip", "updates");
+}

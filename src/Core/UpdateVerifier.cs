@@ -108,3 +108,16 @@ public static class UpdateVerifier
         return UpdateVerifyOutcome.Verified;
     }
 }
+
+/// <summary>Result of <see cref="UpdateVerifier.VerifyFile(string?, string?, string?)"/>; only
+/// <see cref="Verified"/> means the file may be used.</summary>
+public enum UpdateVerifyOutcome
+{
+    Verified,
+    BadSignatureEncoding,
+    FileUnreadable,
+    PlaceholderKey,
+    BadSignature,
+    Sha256Mismatch,
+    InternalError,
+}
