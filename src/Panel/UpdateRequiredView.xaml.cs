@@ -69,7 +69,7 @@ public partial class UpdateRequiredView : UserControl
 
             // All three must hold; a verified outcome without a file path or hash is still treated
             // as a failure.
-            if (download.Outcome != DownloadOutcome.Verified ||
+            if (download.Outcome != DownloadOutcome.Success ||
                 download.VerifiedFilePath == null || download.Sha256Hex == null)
             {
                 Fail(download.Message ?? $"The update couldn't be verified ({download.Outcome}).");
