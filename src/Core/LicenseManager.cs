@@ -35,8 +35,10 @@ public sealed class LicenseManager
     }
 
     // Base URL this client talks to - kept obfuscated at rest in ObfuscatedSecrets rather than
-    // plain in the assembly's #US (user-string) heap.
-    internal static readonly string BackendBaseUrl = ObfuscatedSecrets.BackendBaseUrl;
+    // plain in the assembly's #US (user-string) heap. FEATHERCLIP_BACKEND_URL, when set, points it
+    // at another server (the stand-in on this machine).
+    internal static readonly string BackendBaseUrl =
+        Environment.GetEnvironmentVariable("FEATHERCLIP_BACKEND_URL") ?? ObfuscatedSecrets.BackendBaseUrl;
 
     // One process-lifetime HttpClient rather than `using var http = new HttpClient()` per request -
     // each fresh instance allocates and (when disposed) abandons its own socket/handler, which can

@@ -128,9 +128,10 @@ public sealed class UpdateDownloader
             {
                 await DownloadToPartAsync(uri, part, ct);
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (Exception ex) when (ex is TimeoutException or OperationCanceledException && !ct.IsCancellationRequested)
             {
-                // Stall timeout fired (linked CTS tripped) but caller didn't cancel -> treat as retry.
+                // A read stalled (ReadWithStallTimeoutAsync's TimeoutException) or a request timed
+                // out, but the caller didn't cancel -> treat as retry.
                 if (attempt == MaxAttempts)
                 {
                     TryDelete(part);
@@ -189,14 +190,14 @@ public sealed class UpdateDownloader
             }
 
             // Verify the bytes core.dll will launch: signature + recorded sha256 if present.
-            var verified = UpdateVerifier.VerifyFile(dest, app.Signature, app.Sha256);
+            var verified = UpdateVerifier.VerifyFile(dest, app.Signature, app.Sha256, out string? actualSha256Hex);
             // Every non-Verified outcome deletes dest, so a rejected installer never stays under
             // the final name.
             switch (verified)
             {
                 case UpdateVerifyOutcome.Verified:
                     return new DownloadResult(DownloadOutcome.Success, dest,
-                        "Installer downloaded and verified.");
+                        "Installer downloaded and verified.", actualSha256Hex);
                 case UpdateVerifyOutcome.Sha256Mismatch:
                     TryDelete(dest);
                     return new DownloadResult(DownloadOutcome.VerificationFailed, null,
