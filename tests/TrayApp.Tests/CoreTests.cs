@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text;
 using TrayApp.Core;
 
 namespace TrayApp.Tests;
@@ -195,5 +195,21 @@ public sealed class ClipFileOrganizerTests : ConfigFolderTest
 
         Assert.True(ClipFileOrganizer.TryRenameClip(clip, "../best?", out string newPath, out _));
         Assert.Equal(Path.Combine(ClipFileOrganizer.GetClipsRoot(), "..best.mp4"), newPath);
+    }
+}
+
+public sealed class AutostartManagerTests : ConfigFolderTest
+{
+    [Fact]
+    public void Enable_WritesAShellLink_WhoseLinkInfoHoldsTheRunningApp()
+    {
+        AutostartManager.TestOverrideFolder = Path.Combine(Folder, "Startup");
+        AutostartManager.Enable();
+
+        byte[] link = File.ReadAllBytes(AutostartManager.GetShortcutPath());
+        const int LinkInfoStart = 0x4C;
+        int localBasePath = LinkInfoStart + BitConverter.ToInt32(link, LinkInfoStart + 16);
+        Assert.Equal(0x4C, BitConverter.ToInt32(link, 0));
+        Assert.Equal(Environment.ProcessPath, Encoding.Latin1.GetString(link, localBasePath, Array.IndexOf(link, (byte)0, localBasePath) - localBasePath));
     }
 }
