@@ -22,10 +22,11 @@ public partial class ClipsView : UserControl
     {
         object? chosen = SpaceFilter.SelectedItem;
         SpaceFilter.ItemsSource = new[] { AllSpaces }.Concat(ClipFileOrganizer.GetTopLevelFolders()).ToList();
+        // A new ItemsSource clears the selection, so choosing a space below always raises
+        // SelectionChanged, which reloads the clip list.
         SpaceFilter.SelectedItem = chosen ?? AllSpaces;
         if (SpaceFilter.SelectedIndex < 0)
             SpaceFilter.SelectedIndex = 0;
-        RefreshClips();
     }
 
     private void RefreshClips()
