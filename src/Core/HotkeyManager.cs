@@ -129,7 +129,7 @@ public sealed class HotkeyManager : IDisposable
             return false;
 
         // Every token before the last is a modifier word (ctrl/alt/shift); an unrecognized word
-        // contributes no modifier. The final token ("F9", "E", ...) is the key itself.
+        // fails the parse. The final token ("F9", "E", ...) is the key itself.
         for (int i = 0; i < parts.Length - 1; i++)
         {
             switch (parts[i].ToLowerInvariant())
@@ -137,12 +137,14 @@ public sealed class HotkeyManager : IDisposable
                 case "ctrl": modifiers |= ModControl; break;
                 case "alt": modifiers |= ModAlt; break;
                 case "shift": modifiers |= ModShift; break;
-                default: break;
+                default: return false;
             }
         }
 
         // Only the final token is the key, so "F9+Ctrl" fails to parse: "Ctrl" is not a key name.
-        if (!Enum.TryParse<Key>(parts[^1], ignoreCase: true, out Key key))
+        // A digit names its key ("1" is Key.D1), not the Key with that numeric value.
+        string keyName = parts[^1].Length == 1 && char.IsAsciiDigit(parts[^1][0]) ? "D" + parts[^1] : parts[^1];
+        if (!Enum.TryParse<Key>(keyName, ignoreCase: true, out Key key))
             return false;
 
         // A Key with no virtual-key mapping gives 0, which is rejected.

@@ -166,6 +166,19 @@ public sealed class UpdateDownloader
                 }
                 continue;
             }
+            catch (HttpRequestException httpEx)
+            {
+                // An error status such as 404 or 500: retrying would get the same answer.
+                TryDelete(part);
+                return new DownloadResult(DownloadOutcome.NetworkError, null,
+                    "Could not download the update: " + httpEx.Message);
+            }
+            catch (InsecureRedirectException)
+            {
+                TryDelete(part);
+                return new DownloadResult(DownloadOutcome.InvalidAppDownloadUrl, null,
+                    "Only https app download URLs are allowed.");
+            }
 
             // A cancel that arrives after the last read must not lead to promoting and verifying
             // the file.

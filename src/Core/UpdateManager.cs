@@ -161,9 +161,13 @@ public sealed class UpdateManager
     {
         if (string.IsNullOrWhiteSpace(publishedVersion)) return;
         var installed = AppVersion.Current;
-        // Any difference in the trimmed, case-insensitive version strings flags an update. There
-        // is no ordering: installed "2.1.0" with published "2.0.9" still trips the gate.
+        // Only an older installed version flags an update: installed "2.1.0" with published
+        // "2.0.9" does not trip the gate. A version that doesn't parse (the unknown version
+        // included) flags an update whenever its trimmed, case-insensitive string differs.
         if (string.Equals(publishedVersion.Trim(), installed, StringComparison.OrdinalIgnoreCase)) return;
+        if (Version.TryParse(installed, out Version? installedVersion)
+            && Version.TryParse(publishedVersion.Trim(), out Version? published)
+            && installedVersion >= published) return;
 
         bool firstDetection;
         lock (_gate)

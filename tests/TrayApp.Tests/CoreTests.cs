@@ -11,7 +11,8 @@ public sealed class SelfTestTests : ConfigFolderTest
         TextWriter original = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
-        try { SelfTest.Run(); }
+        // A second run on the same machine must not trip over what the first left behind.
+        try { SelfTest.Run(); SelfTest.Run(); }
         finally { Console.SetOut(original); }
 
         Assert.DoesNotContain("[FAIL]", output.ToString());

@@ -6,9 +6,9 @@ using System.Text;
 namespace TrayApp.Tests;
 
 /// <summary>
-/// The tests' own licence/update server on loopback. LicenseManager reads FEATHERCLIP_BACKEND_URL
-/// once, so the server starts, and the variable is set, when the test assembly loads; each test
-/// sets <see cref="Respond"/>. Update downloads land in a temp data folder, not the user's.
+/// The tests' own licence/update server, on loopback and on the machine's own name. LicenseManager
+/// reads FEATHERCLIP_BACKEND_URL once, so the server starts, and the variable is set, when the test
+/// assembly loads; each test sets <see cref="Respond"/>. Update downloads land in a temp data folder, not the user's.
 /// </summary>
 internal static class FakeBackend
 {
@@ -26,7 +26,7 @@ internal static class FakeBackend
         probe.Stop();
 
         var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add($"http://+:{port}/");
         listener.Start();
         Url = $"http://127.0.0.1:{port}/api";
         Environment.SetEnvironmentVariable("FEATHERCLIP_BACKEND_URL", Url);

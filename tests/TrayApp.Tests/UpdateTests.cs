@@ -33,6 +33,7 @@ public sealed class UpdateTests : ConfigFolderTest
         UpdateManager.Instance.UpdateRequiredDetected += () => raised++;
 
         UpdateManager.Instance.ApplyRequiredVersion(AppVersion.Current);
+        UpdateManager.Instance.ApplyRequiredVersion("0.9.0");
         Assert.False(UpdateManager.Instance.IsUpdateRequired);
         UpdateManager.Instance.ApplyRequiredVersion("1.9.0");
         UpdateManager.Instance.ApplyRequiredVersion("1.9.1");
@@ -57,6 +58,64 @@ public sealed class UpdateTests : ConfigFolderTest
         Assert.Equal(Artifact, File.ReadAllBytes(result.VerifiedFilePath!));
         Assert.Equal(ArtifactSha256, result.Sha256Hex);
         File.Delete(result.VerifiedFilePath!);
+    }
+
+    [Fact]
+    public async Task Download_ThatStalls_ResumesOnTheNextAttempt()
+    {
+        int requests = 0;
+        FakeBackend.Respond = async context =>
+        {
+            if (++requests == 1)
+            {
+                // The first ten bytes, then nothing more: the read stalls.
+                context.Response.ContentLength64 = Artifact.Length;
+                await context.Response.OutputStream.WriteAsync(Artifact.AsMemory(0, 10));
+                await context.Response.OutputStream.FlushAsync();
+                return;
+            }
+            context.Response.StatusCode = 206;
+            context.Response.AddHeader("Content-Range", $"bytes 10-{Artifact.Length - 1}/{Artifact.Length}");
+            context.Response.ContentLength64 = Artifact.Length - 10;
+            await context.Response.OutputStream.WriteAsync(Artifact.AsMemory(10));
+            context.Response.Close();
+        };
+
+        DownloadResult result = await new UpdateDownloader().DownloadAndVerifyAsync(Release());
+
+        Assert.Equal(DownloadOutcome.Success, result.Outcome);
+        Assert.Equal(2, requests);
+        File.Delete(result.VerifiedFilePath!);
+    }
+
+    [Fact]
+    public async Task Download_ErrorStatus_IsANetworkError_AndLeavesNoFile()
+    {
+        FakeBackend.Respond = context => FakeBackend.Reply(context, 500, "{}");
+
+        DownloadResult result = await new UpdateDownloader().DownloadAndVerifyAsync(Release());
+
+        Assert.Equal(DownloadOutcome.NetworkError, result.Outcome);
+        Assert.Empty(Directory.EnumerateFiles(UpdatePaths.UpdatesDirectory, "app-66ec28c18bd4cdcd.*"));
+    }
+
+    [Fact]
+    public async Task Download_RedirectedToPlainHttpOnAnotherHost_IsRefused()
+    {
+        // The machine's own name is not loopback to Uri, though the fake answers on it too.
+        string plainHttpUrl = new UriBuilder(Release().DownloadUrl) { Host = Dns.GetHostName() }.Uri.ToString();
+        FakeBackend.Respond = context =>
+        {
+            if (context.Request.Url!.Host != "127.0.0.1")
+                return FakeBackend.Reply(context, 200, "{}");
+            context.Response.Redirect(plainHttpUrl);
+            context.Response.Close();
+            return Task.CompletedTask;
+        };
+
+        DownloadResult result = await new UpdateDownloader().DownloadAndVerifyAsync(Release());
+
+        Assert.Equal(DownloadOutcome.InvalidAppDownloadUrl, result.Outcome);
     }
 
     [Fact]
