@@ -113,6 +113,11 @@ public partial class PanelWindow : Window
         Width = FinalWidth;
         Height = FinalHeight;
 
+        // The close animation holds the border's opacity at 0 and the slide at 16; they are
+        // released so the values set here show.
+        RootBorder.BeginAnimation(OpacityProperty, null);
+        OpenTranslate.BeginAnimation(TranslateTransform.YProperty, null);
+        OpenTranslate.Y = 0;
         RootBorder.Opacity = 1;
         ContentHost.Opacity = 0;
 
