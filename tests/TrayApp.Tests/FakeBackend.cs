@@ -8,7 +8,8 @@ namespace TrayApp.Tests;
 /// <summary>
 /// The tests' own licence/update server, on loopback and on the machine's own name. LicenseManager
 /// reads FEATHERCLIP_BACKEND_URL once, so the server starts, and the variable is set, when the test
-/// assembly loads; each test sets <see cref="Respond"/>. Update downloads land in a temp data folder, not the user's.
+/// assembly loads; each test sets <see cref="Respond"/>. Update downloads land in a temp data
+/// folder, not the user's.
 /// </summary>
 internal static class FakeBackend
 {
