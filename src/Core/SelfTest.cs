@@ -110,13 +110,13 @@ public static class SelfTest
     {
         List<int> order = FeatherShapeGenerator.GenerateRevealOrder();
         Assert(order.Count > 50, $"Expected a non-trivial feather shape, got only {order.Count} pixels");
-        // 1296 is the full 36 x 36 grid, the same bounds used for col and row below.
-        Assert(order.Count < 1296, "Feather shape should not fill the entire grid");
+        // The full grid, the same bounds used for col and row below.
+        Assert(order.Count < FeatherShapeGenerator.GridSize * FeatherShapeGenerator.GridSize, "Feather shape should not fill the entire grid");
         foreach (int index in order)
         {
             (int col, int row) = FeatherShapeGenerator.IndexToCell(index);
-            Assert(col >= 0 && col < 36, $"Column {col} out of bounds");
-            Assert(row >= 0 && row < 36, $"Row {row} out of bounds");
+            Assert(col >= 0 && col < FeatherShapeGenerator.GridSize, $"Column {col} out of bounds");
+            Assert(row >= 0 && row < FeatherShapeGenerator.GridSize, $"Row {row} out of bounds");
         }
 
         // No duplicates.
