@@ -100,9 +100,8 @@ public sealed class UpdateDownloader
         var dest = Path.Combine(UpdatePaths.UpdatesDirectory, safeName + ".msi");
         var part = Path.Combine(UpdatePaths.UpdatesDirectory, safeName + ".partdownload");
 
-        Uri? uri;
         // Relative or unparseable URLs are rejected before any request is made.
-        if (!Uri.TryCreate(app.DownloadUrl, UriKind.Absolute, out uri) || uri == null)
+        if (!Uri.TryCreate(app.DownloadUrl, UriKind.Absolute, out Uri? uri))
         {
             return new DownloadResult(DownloadOutcome.NetworkError, null, "Invalid app download URL.");
         }
