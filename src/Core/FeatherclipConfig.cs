@@ -16,10 +16,10 @@ namespace TrayApp.Core;
 public class FeatherclipConfig
 {
     /// <summary>
-    /// Overrides the real %USERPROFILE%\Documents\Featherclip folder. Test-only, tests set this via
-    /// <see cref="ConfigTestAccess.SetTestOverrideFolder"/> so they don't write to the real,
-    /// shared config file for the WPF app (cross-process state that would otherwise clash when
-    /// tests run in the same assembly, which xunit serializes only per-collection).
+    /// Overrides the real %USERPROFILE%\Documents\Featherclip folder. Test-only, tests and the
+    /// self-test set this so they don't write to the real, shared config file for the WPF app
+    /// (cross-process state that would otherwise clash when tests run in the same assembly, which
+    /// xunit serializes only per-collection).
     /// </summary>
     internal static string? TestOverrideFolder;
 
